@@ -1,0 +1,25 @@
+using Avalonia;
+using System;
+
+namespace aichat;
+
+/// <summary>
+/// Main blocks in StartWithClassicDesktopLifetime until the desktop lifetime shuts down, by default
+/// when the last window closes.
+/// </summary>
+sealed class Program
+{
+    // Initialization code. Don't use any Avalonia, third-party APIs or any
+    // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
+    // yet and stuff might break.
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp()
+        .StartWithClassicDesktopLifetime(args);
+
+    // Avalonia configuration, don't remove; also used by visual designer.
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .WithInterFont()
+            .LogToTrace();
+}
