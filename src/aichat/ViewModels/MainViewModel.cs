@@ -365,9 +365,9 @@ public partial class MainViewModel : ViewModelBase
 	[RelayCommand]
 	private void CycleTheme()
 	{
-		// Dark wraps back to Auto and every other value steps to the next AppTheme member, so the
+		// Dark wraps back to System and every other value steps to the next AppTheme member, so the
 		// cycle follows the enum's declaration order.
-		SelectedTheme = SelectedTheme == AppTheme.Dark ? AppTheme.Auto : SelectedTheme + 1;
+		SelectedTheme = SelectedTheme == AppTheme.Dark ? AppTheme.System : SelectedTheme + 1;
 
 		if (Application.Current is not null)
 		{

@@ -74,9 +74,9 @@ public partial class SettingsViewModel : ViewModelBase
             // Preserve selection
             Model = previousModel;
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or LlmException)
         {
-            // Cancelled — leave ModelOptions as-is
+            // Cancelled or the server failed — leave ModelOptions as-is
         }
     }
 
