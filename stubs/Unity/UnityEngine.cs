@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json;
 using SkiaSharp;
 
@@ -89,7 +90,32 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
-        public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json);
+        public static T FromJson<T>(string json)
+        {
+            T result = JsonConvert.DeserializeObject<T>(json);
+            if (result != null) FillBlanks(result);
+            return result;
+        }
+
+        // Unity's serializer has no null for a [Serializable] class field: an absent or null one
+        // is read as a new, blank object, in array elements too.
+        private static void FillBlanks(object target)
+        {
+            foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                object value = field.GetValue(target);
+                if (value is Array array)
+                {
+                    foreach (object item in array) if (item != null) FillBlanks(item);
+                }
+                else if (field.FieldType.IsClass && !field.FieldType.IsArray && field.FieldType.IsSerializable
+                    && field.FieldType != typeof(string))
+                {
+                    if (value == null) field.SetValue(target, value = Activator.CreateInstance(field.FieldType));
+                    FillBlanks(value);
+                }
+            }
+        }
     }
 
     public class Texture2D : Object

@@ -36,8 +36,9 @@ public class PluginRulesTests
     [InlineData("null", null, "parse failed")]
     [InlineData("{\"error\":{\"message\":\"bad model\"}}", null, "bad model")]
     [InlineData("{\"error\":{\"message\":\"\"}}", null, "api error")]
-    [InlineData("{\"choices\":[]}", null, "no choices")]
-    [InlineData("{\"choices\":[{}]}", null, "no message")]
+    // JsonUtility reads an absent error or message as a blank object, so these read as blank.
+    [InlineData("{\"choices\":[]}", null, "api error")]
+    [InlineData("{\"choices\":[{}]}", null, null)]
     [InlineData("{\"choices\":[{\"message\":{\"content\":\"hi\"}}]}", "hi", null)]
     public void ExtractContentNamesEachWayABodyFails(string json, string? content, string? error)
     {

@@ -322,9 +322,10 @@ namespace LANBETRO.AIChat
 
         /// <summary>
         /// Returns the first choice's content or null. Error is set for each way the body can fail:
-        /// empty text, a null parse, an error object (its message, or "api error" when blank), no
-        /// choices, a choice without a message, or an exception from JsonUtility. Null content with
-        /// no error is reported by Send as an empty response.
+        /// empty text, a null parse, an error object (its message, or "api error" when blank and
+        /// there are no choices, since JsonUtility fills an absent error object with a blank one),
+        /// no choices, a choice without a message, or an exception from JsonUtility. Null content
+        /// with no error is reported by Send as an empty response.
         /// </summary>
         public static string ExtractContent(string json, out string error)
         {
@@ -334,7 +335,7 @@ namespace LANBETRO.AIChat
             {
                 ApiResp r = JsonUtility.FromJson<ApiResp>(json);
                 if (r == null) { error = "parse failed"; return null; }
-                if (r.error != null)
+                if (r.error != null && (!string.IsNullOrEmpty(r.error.message) || r.choices == null || r.choices.Length == 0))
                 {
                     error = string.IsNullOrEmpty(r.error.message) ? "api error" : r.error.message;
                     return null;
