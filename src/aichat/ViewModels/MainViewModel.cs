@@ -106,6 +106,8 @@ public partial class MainViewModel : ViewModelBase
 		try
 		{
 			var msgs = await _databaseService.GetMessagesAsync(chatId);
+			// A slower load for a chat that is no longer selected is dropped.
+			if (SelectedChat?.Id != chatId) return;
 			Messages.Clear();
 			foreach (var msg in msgs)
 			{
@@ -115,7 +117,8 @@ public partial class MainViewModel : ViewModelBase
 		}
 		catch (Exception)
 		{
-			// Ignore database errors for now
+			// The previous chat's messages are not left under the selected one.
+			if (SelectedChat?.Id == chatId) Messages.Clear();
 		}
 	}
 
@@ -224,6 +227,7 @@ public partial class MainViewModel : ViewModelBase
 		// A name that is empty after trimming is dropped and the old name is kept.
 		if (string.IsNullOrEmpty(trimmed)) return;
 
+		var oldName = chat.Name;
 		chat.Name = trimmed;
 		try
 		{
@@ -231,6 +235,8 @@ public partial class MainViewModel : ViewModelBase
 		}
 		catch (Exception)
 		{
+			// The database keeps the old name, so the list shows it again.
+			chat.Name = oldName;
 		}
 	}
 
