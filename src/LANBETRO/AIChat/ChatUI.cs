@@ -134,9 +134,9 @@ namespace LANBETRO.AIChat
             // When the entry count changes, the offset is set far past the end, and IMGUI clamps
             // it to the bottom, so new messages come into view. Clear also triggers this because
             // the count changes.
-            if (history_last_count != Service.History.Count)
+            if (historyLastCount != Service.History.Count)
             {
-                history_last_count = Service.History.Count;
+                historyLastCount = Service.History.Count;
                 scroll.y = 999999f;
             }
 
@@ -239,6 +239,6 @@ namespace LANBETRO.AIChat
         /// <summary>
         /// Starts at -1 so the first drawn frame always scrolls to the bottom.
         /// </summary>
-        private int history_last_count = -1;
+        private int historyLastCount = -1;
     }
 }
